@@ -98,6 +98,25 @@ namespace IPhoneTools
 			GC.SuppressFinalize(this);
         }
 
+		/**
+		 * Records the game's build on the Mac and checks that its symbols are there.
+		 *
+		 * @param ExePath	The game's build on the Mac, e.g. /Builds/UDKGame-IPhone-Release.ipa
+		 *
+		 * @return	True when the Mac holds <folder>/<name>.app.dSYM/Contents/Resources/DWARF/<name>
+		 */
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool LoadSymbols(string ExePath)
+		{
+			ExecutablePath = ExePath;
+			DecoratedGameNameString = System.IO.Path.GetFileNameWithoutExtension(ExePath);
+			MacWorkingDirectory = ExePath.Substring(0, ExePath.LastIndexOf('/') + 1);
+
+			string DWARFPath = MacWorkingDirectory + DecoratedGameNameString + ".app.dSYM" + "/Contents/Resources/DWARF/" + DecoratedGameNameString;
+			var CallOutputHashtable = new Hashtable((IDictionary)RPCUtility.CommandHelper.RPCCommand(RPCSocket, "/", "test", "-f " + DWARFPath, null));
+			return (long)CallOutputHashtable[("ExitCode")] == 0;
+		}
+
 		public void UnloadSymbols() { }
 		
 		[return: MarshalAs(UnmanagedType.U1)]

@@ -217,7 +217,7 @@ namespace ConsoleInterface
 			}
 
 			string RootGameName = String.Format("{0}\\", BuildSettings.GameName);
-			string RootFolder = Path.GetFullPath("..");
+			string RootFolder = Path.GetFullPath("..").Replace('/', '\\');
 			string SourcePath = Path.Combine(RootFolder, RootGameName);
 			try
 			{
