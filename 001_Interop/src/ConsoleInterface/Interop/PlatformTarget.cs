@@ -27,14 +27,9 @@ namespace ConsoleInterface
 		/// <summary>
 		/// Copies a file to a path on the devkit.
 		/// </summary>
-		public unsafe bool CopyFile(string SourcePath, string TargetPath)
+		internal unsafe bool CopyFile(string SourcePath, string TargetPath)
 		{
 			return mPlatform.ConsoleSupport->CopyFileToTarget(mHandle, SourcePath, TargetPath);
-		}
-
-		public override string ToString()
-		{
-			return mName;
 		}
 	}
 }
