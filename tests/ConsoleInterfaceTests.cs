@@ -92,7 +92,11 @@ namespace Tests
 		[Fact]
 		public void TargetSync_CopiesTheGameToTheDestinationFolder()
 		{
-			TOCSettings BuildSettings = NewSettings();
+			// A file where a folder is due fails the first copy; it is gone before the retry, a minute later
+			string Blocker = Path.Combine(RootFolder, "Published/ExampleGame/CookedPC/Maps");
+			WriteFile("Published/ExampleGame/CookedPC/Maps", "");
+			TOCSettings BuildSettings = new TOCSettings((TextColor, Line) => { Output.Add(Line); if (Line.StartsWith("=> NETWORK WRITE ERROR")) File.Delete(Blocker); });
+			BuildSettings.GameName = "ExampleGame";
 			BuildSettings.GenerateTOC = true;
 			BuildSettings.DestinationPaths.Add(Path.Combine(RootFolder, "Published"));
 
@@ -102,6 +106,7 @@ namespace Tests
 			Assert.True(File.Exists(Path.Combine(RootFolder, "Published/ExampleGame/Config/PC/PCEngine.ini")));
 			Assert.True(File.Exists(Path.Combine(RootFolder, "Published/ExampleGame/PCTOC.txt")));
 			Assert.False(File.Exists(Path.Combine(RootFolder, "Published/ExampleGame/CookedPC/Startup_FRA.upk")));
+			Assert.False(File.Exists(Blocker));
 		}
 
 		[Fact]
@@ -111,12 +116,16 @@ namespace Tests
 			Environment.SetEnvironmentVariable("CONSOLE_DEVKITS", Path.Combine(RootFolder, "Devkits"));
 			TOCSettings BuildSettings = NewSettings();
 			BuildSettings.GenerateTOC = true;
+			FileGroup NotForSync = Group("all", "OtherGame\\Config\\*.ini");
+			NotForSync.bIsForSync = false;
+			BuildSettings.GameOptions = new GameSettings { FileGroups = new FileGroup[] { NotForSync } };
 			BuildSettings.TargetsToSync.Add("Devkit1");
 			BuildSettings.TargetsToSync.Add("Missing");
 
 			Assert.False(DLLInterface.GetPlatform(PlatformType.PC).TargetSync(BuildSettings));
 
 			Assert.Equal("int", File.ReadAllText(Path.Combine(RootFolder, "Devkits/Devkit1/ExampleGame/CookedPC/Startup_INT.upk")));
+			Assert.False(File.Exists(Path.Combine(RootFolder, "Devkits/Devkit1/OtherGame/Config/Other.ini")));
 			Assert.Contains("Error: Failed to find target 'Missing'", Output);
 			Assert.EndsWith("PCTOC.txt", Output.Last(Line => Line.StartsWith("Copying")));
 		}

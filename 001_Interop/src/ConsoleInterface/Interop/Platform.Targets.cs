@@ -85,7 +85,7 @@ namespace ConsoleInterface
 					continue;
 				}
 
-				// Syncable files first, then the remaining ones, as PcCopyFiles does
+				// Syncable files first, then the TOC files; files of groups not for sync stay off the targets
 				for (int Pass = 0; Pass < 2; Pass++)
 				{
 					bool bDoSyncableFiles = (Pass == 0);
@@ -93,7 +93,7 @@ namespace ConsoleInterface
 					{
 						foreach (TOCInfo TI in TOC)
 						{
-							if ((TI.bIsForSync && !TI.bIsTOC) != bDoSyncableFiles)
+							if (!TI.bIsForSync || (!TI.bIsTOC != bDoSyncableFiles))
 							{
 								continue;
 							}

@@ -971,7 +971,6 @@ namespace ConsoleInterface
 						}
 						catch (Exception Ex)
 						{
-							bResult = false;
 							Retries++;
 							string typeAsString = "Unspecified";
 							try
@@ -992,6 +991,7 @@ namespace ConsoleInterface
 
 					if (!bCopied)
 					{
+						bResult = false;
 						BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries 60 seconds apart.", new object[] { TargetInfo.Name, Retries.ToString() });
 					}
 					System.Threading.Thread.Sleep((int)BuildSettings.SleepDelay);
