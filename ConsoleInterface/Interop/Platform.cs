@@ -235,7 +235,7 @@ namespace ConsoleInterface
 				Console.WriteLine(Msg);
 			}
 
-			float TimeDifference = (float)((float)(Environment.TickCount - StartTicks) / 1000.0);
+			float TimeDifference = (Environment.TickCount - StartTicks) / 1000.0f;
 			BuildSettings.WriteLine(Color.Black, "Generating {0} took {1} seconds.", new object[] { TOCName, TimeDifference.ToString() });
 
 			return TOC;
@@ -282,13 +282,11 @@ namespace ConsoleInterface
 			}
 			if (SrcFile.Exists)
 			{
-				DateTime LastWriteTimeUtc = SrcFile.LastWriteTimeUtc;
-				TOC.Add(new TOCInfo(RelativeName, "0", LastWriteTimeUtc, (int)(SrcFile.Length), Size, Group));
+				TOC.Add(new TOCInfo(RelativeName, "0", SrcFile.LastWriteTimeUtc, (int)(SrcFile.Length), Size, Group));
 			}
 			else
 			{
-				DateTime UtcNow = DateTime.UtcNow;
-				TOC.Add(new TOCInfo(RelativeName, "0", UtcNow, 0, Size, Group));
+				TOC.Add(new TOCInfo(RelativeName, "0", DateTime.UtcNow, 0, Size, Group));
 			}
 		}
 
@@ -296,7 +294,6 @@ namespace ConsoleInterface
 		{
 			string RootPath, Expanded = null;
 			string DebugMessage = null;
-			FileFilter Filter;
 			List<string> Filters;
 			int i;
 
@@ -328,10 +325,8 @@ namespace ConsoleInterface
 
 					if (CurSet.FileFilters != null)
 					{
-						foreach (FileFilter Tmp in CurSet.FileFilters)
+						foreach (FileFilter Filter in CurSet.FileFilters)
 						{
-							Filter = Tmp;
-
 							for (i = 0; i < 2; i++)
 							{
 								if (!((Filter.bIsForFilename && i != 0) ||
@@ -355,7 +350,7 @@ namespace ConsoleInterface
 										Filters = DirListFilter;
 									}
 
-									int Expansions = 0;
+									int ExpansionIndex = 0;
 									bool bHasExpansion = false;
 									for (int e = 0; e < ValidExpansions.Length; e++)
 									{
@@ -363,16 +358,16 @@ namespace ConsoleInterface
 										{
 											if (bHasExpansion == false)
 											{
-												Expansions = e;
+												ExpansionIndex = e;
 												bHasExpansion = true;
 											}
 											else
 											{
-												Expansions = -1;
+												ExpansionIndex = -1;
 											}
 										}
 									}
-									if (Expansions < 0)
+									if (ExpansionIndex < 0)
 									{
 										DebugMessage = String.Format("Only one %var% is currently allowed in FileFilters in [{0}]", Filter.Name);
 										Debug.WriteLine(DebugMessage);
@@ -384,7 +379,7 @@ namespace ConsoleInterface
 									}
 									else
 									{
-										switch (Expansions)
+										switch (ExpansionIndex)
 										{
 											case 0: // %GAME%
 											{
@@ -419,9 +414,9 @@ namespace ConsoleInterface
 											case 4: // %NOTLANGUAGE%
 											{
 												Expanded = Filter.Name.Replace("%NOTLANGUAGE%", "{0}");
-												foreach (string str in NotLanguages)
+												foreach (string LanguageName in NotLanguages)
 												{
-													Filters.Add(String.Format(Expanded, str));
+													Filters.Add(String.Format(Expanded, LanguageName));
 												}
 											}
 											break;
@@ -434,9 +429,9 @@ namespace ConsoleInterface
 											case 6: // %NOTPLATFORM%
 											{
 												Expanded = Filter.Name.Replace("%NOTPLATFORM%", "{0}");
-												foreach (string aStr in NotPlatforms)
+												foreach (string PlatformName in NotPlatforms)
 												{
-													Filters.Add(String.Format(Expanded, aStr));
+													Filters.Add(String.Format(Expanded, PlatformName));
 												}
 											}
 											break;
@@ -470,9 +465,9 @@ namespace ConsoleInterface
 						bool bIsFiltered = false;
 						if (FileListFilter != null)
 						{
-							foreach (string Filterator in FileListFilter)
+							foreach (string FilterPattern in FileListFilter)
 							{
-								if (FilterFileName(file.Name, Filterator))
+								if (FilterFileName(file.Name, FilterPattern))
 								{
 									bIsFiltered = true;
 									break;
@@ -481,9 +476,9 @@ namespace ConsoleInterface
 						}
 						if (DirListFilter != null)
 						{
-							foreach (string Filterator in DirListFilter)
+							foreach (string FilterPattern in DirListFilter)
 							{
-								if (FilterDirectory(file.FullName, Filterator))
+								if (FilterDirectory(file.FullName, FilterPattern))
 								{
 									bIsFiltered = true;
 									break;
@@ -577,11 +572,10 @@ namespace ConsoleInterface
 			// merge the old TOCInfo
 			foreach (TOCInfo CurrentInfo in CurrentTOC)
 			{
-				string aStr = CurrentInfo.FileName;
 				ExistingInfo = null;
 				foreach (TOCInfo TempInfo in OldTOC)
 				{
-					if (TempInfo.FileName.Equals(aStr, StringComparison.OrdinalIgnoreCase) == true)
+					if (TempInfo.FileName.Equals(CurrentInfo.FileName, StringComparison.OrdinalIgnoreCase) == true)
 					{
 						ExistingInfo = TempInfo;
 						break;
@@ -624,8 +618,7 @@ namespace ConsoleInterface
 					string FileName = SplitLines[2];
 					string CRC = (SplitLines.Length > 3) ? SplitLines[3] : "0";
 
-					DateTime LastWriteTime = new DateTime(0);
-					TOC.Add(new TOCInfo(FileName, CRC, LastWriteTime, FileSize, Size, null));
+					TOC.Add(new TOCInfo(FileName, CRC, new DateTime(0), FileSize, Size, null));
 				}
 
 				return TOC;
@@ -652,17 +645,17 @@ namespace ConsoleInterface
 						Filename = Path.Combine(AbsoluteDestFolder, Filename.Substring(3));
 					}
 
-					FileInfo File = new FileInfo(Filename);
-					if (File.Name.Equals(TOCFilename))
+					FileInfo SrcFile = new FileInfo(Filename);
+					if (SrcFile.Name.Equals(TOCFilename))
 					{
 						TI.CRC = "0";
 						continue;
 					}
 					BuildSettings.WriteLine(Color.Black, Filename);
 
-					if (File.Exists)
+					if (SrcFile.Exists)
 					{
-						TI.CRC = CreateCRC(File);
+						TI.CRC = CreateCRC(SrcFile);
 					}
 					else
 					{
@@ -862,8 +855,7 @@ namespace ConsoleInterface
 				return true;
 			}
 
-			DateTime SourceLastWriteTimeUtc = SrcFile.LastWriteTimeUtc;
-			if (DateTime.Compare(DstFile.LastWriteTimeUtc, SourceLastWriteTimeUtc) < 0)
+			if (DateTime.Compare(DstFile.LastWriteTimeUtc, SrcFile.LastWriteTimeUtc) < 0)
 			{
 				if (BuildSettings.VerboseOutput)
 				{
@@ -900,21 +892,21 @@ namespace ConsoleInterface
 						{
 							FullTargetName = FullTargetName.Substring(3);
 						}
-						string ManifestFilename = Path.Combine(TargetPath, Path.Combine(BuildSettings.TargetBaseDirectory, FullTargetName));
-						if (!TargetSyncDests.ContainsKey(ManifestFilename))
+						string TargetFilename = Path.Combine(TargetPath, Path.Combine(BuildSettings.TargetBaseDirectory, FullTargetName));
+						if (!TargetSyncDests.ContainsKey(TargetFilename))
 						{
-							TargetSyncDests.Add(ManifestFilename, ManifestFilename);
+							TargetSyncDests.Add(TargetFilename, TargetFilename);
 
 							if (BuildSettings.bInvertedCopy)
 							{
-								if (PcCopyFile(BuildSettings, CRCMismatchedFiles, ManifestFilename, TI.FileName, TI.CRC) == false)
+								if (PcCopyFile(BuildSettings, CRCMismatchedFiles, TargetFilename, TI.FileName, TI.CRC) == false)
 								{
 									return false;
 								}
 							}
 							else
 							{
-								if (PcCopyFile(BuildSettings, CRCMismatchedFiles, TI.FileName, ManifestFilename, TI.CRC) == false)
+								if (PcCopyFile(BuildSettings, CRCMismatchedFiles, TI.FileName, TargetFilename, TI.CRC) == false)
 								{
 									return false;
 								}
@@ -940,12 +932,11 @@ namespace ConsoleInterface
 
 		private bool PcCopyFile(TOCSettings BuildSettings, List<string> CRCMismatchedFiles, string SourcePath, string DestPath, string SrcCRC)
 		{
-			FileInfo TargetInfo = null;
 			bool bResult = true;
 
-			TargetInfo = new FileInfo(SourcePath);
+			FileInfo SourceFile = new FileInfo(SourcePath);
 			FileInfo DestFile = new FileInfo(DestPath);
-			if (PcRequireCopy(BuildSettings, TargetInfo, DestFile) == true)
+			if (PcRequireCopy(BuildSettings, SourceFile, DestFile) == true)
 			{
 				if (BuildSettings.NoSync == false)
 				{
@@ -966,25 +957,25 @@ namespace ConsoleInterface
 								DestFile.Attributes = FileAttributes.Normal;
 								DestFile.Refresh();
 							}
-							TargetInfo.CopyTo(DestPath, true);
+							SourceFile.CopyTo(DestPath, true);
 							bCopied = true;
 						}
 						catch (Exception Ex)
 						{
 							Retries++;
-							string typeAsString = "Unspecified";
+							string ErrorMessage = "Unspecified";
 							try
 							{
 								if (Ex.Message != null)
 								{
-									typeAsString = Ex.Message;
+									ErrorMessage = Ex.Message;
 								}
 							}
 							catch (Exception)
 							{
 							}
 
-							BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", new object[] { typeAsString });
+							BuildSettings.WriteLine(Color.Orange, "=> NETWORK WRITE ERROR: {0}", new object[] { ErrorMessage });
 							System.Threading.Thread.Sleep(60000);
 						}
 					}
@@ -992,9 +983,9 @@ namespace ConsoleInterface
 					if (!bCopied)
 					{
 						bResult = false;
-						BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries 60 seconds apart.", new object[] { TargetInfo.Name, Retries.ToString() });
+						BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries 60 seconds apart.", new object[] { SourceFile.Name, Retries.ToString() });
 					}
-					System.Threading.Thread.Sleep((int)BuildSettings.SleepDelay);
+					System.Threading.Thread.Sleep(BuildSettings.SleepDelay);
 				}
 				else
 				{
@@ -1048,7 +1039,7 @@ namespace ConsoleInterface
 						CRCMismatchedFiles.Add(String.Format("Error: Missing file '{0}'", DestPath));
 						BuildSettings.WriteLine(Color.Red, "==> NETWORK READ ERROR: Failed to read '{0}' after {1} retries 60 seconds apart.", new object[] { DestFile.Name, Retries.ToString() });
 					}
-					System.Threading.Thread.Sleep((int)BuildSettings.SleepDelay);
+					System.Threading.Thread.Sleep(BuildSettings.SleepDelay);
 				}
 			}
 
