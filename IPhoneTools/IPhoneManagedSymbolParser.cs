@@ -1,18 +1,17 @@
 using System.Collections;
 using System;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 
 namespace IPhoneTools
 {
 	/**
 	 * Used to convert stringed addresses in a crash callstack to human-readable functions
 	 */
-	public class FIPhoneManagedSymbolParser : System.IDisposable
+	public class FIPhoneManagedSymbolParser : IDisposable
 	{
 		private string ExecutablePath;
 		private string MacName;
-		private string DecoratedGameNameString;
+		private string DecoratedGameName;
 		private string MacWorkingDirectory;
 
 		private Socket RPCSocket;
@@ -43,43 +42,41 @@ namespace IPhoneTools
 			string TempJaggedCallstack = JaggedCallstack;
 			for (int Index = 0; Index < SeparatedCallstack.Length; Index++)
 			{
-				int p = TempJaggedCallstack.IndexOf("\n");
-				SeparatedCallstack[Index] = TempJaggedCallstack.Substring(0, p);
-				TempJaggedCallstack = TempJaggedCallstack.Substring(p + 1);
+				int NewlineIndex = TempJaggedCallstack.IndexOf("\n");
+				SeparatedCallstack[Index] = TempJaggedCallstack.Substring(0, NewlineIndex);
+				TempJaggedCallstack = TempJaggedCallstack.Substring(NewlineIndex + 1);
 			}
 
 			int ArrayIndexThisLevel = 0;
 			foreach (string EachCallStackLine in SeparatedCallstack)
 			{
-				string EachCallStackLineTemp = EachCallStackLine;
-				bool bIsEvaluatedLine = EachCallStackLineTemp.LastIndexOf(")") == (EachCallStackLineTemp.Length - 1) && EachCallStackLineTemp.IndexOf(" (in") > 0 && EachCallStackLineTemp.LastIndexOf(":") > EachCallStackLineTemp.LastIndexOf("(");
+				bool bIsEvaluatedLine = EachCallStackLine.LastIndexOf(")") == (EachCallStackLine.Length - 1) && EachCallStackLine.IndexOf(" (in") > 0 && EachCallStackLine.LastIndexOf(":") > EachCallStackLine.LastIndexOf("(");
 								
 				if (bIsEvaluatedLine)
 				{
-					int locationOfRPAREN = EachCallStackLineTemp.LastIndexOf(")");
-					int locationOfINKeyword = EachCallStackLineTemp.IndexOf(" (in");
+					int locationOfINKeyword = EachCallStackLine.IndexOf(" (in");
 
-					OutFunction[ArrayIndexThisLevel] = EachCallStackLineTemp.Substring(0, locationOfINKeyword);
-					int lastLeftParen = EachCallStackLineTemp.LastIndexOf("(");
-					int lastSemicolon = EachCallStackLineTemp.LastIndexOf(":");
+					OutFunction[ArrayIndexThisLevel] = EachCallStackLine.Substring(0, locationOfINKeyword);
+					int lastLeftParen = EachCallStackLine.LastIndexOf("(");
+					int lastColon = EachCallStackLine.LastIndexOf(":");
 
-					OutFileName[ArrayIndexThisLevel] = EachCallStackLineTemp.Substring(lastLeftParen + 1, lastSemicolon - lastLeftParen - 1);
-					int secondSubString = lastSemicolon + 1;
-					int thirdSubString = EachCallStackLineTemp.LastIndexOf(")");
+					OutFileName[ArrayIndexThisLevel] = EachCallStackLine.Substring(lastLeftParen + 1, lastColon - lastLeftParen - 1);
+					int lineNumberStart = lastColon + 1;
+					int lineNumberEnd = EachCallStackLine.LastIndexOf(")");
 
-					OutLineNumber[ArrayIndexThisLevel] = Convert.ToInt32(EachCallStackLineTemp.Substring(secondSubString, thirdSubString - secondSubString));
+					OutLineNumber[ArrayIndexThisLevel] = Convert.ToInt32(EachCallStackLine.Substring(lineNumberStart, lineNumberEnd - lineNumberStart));
 				}
 				else
 				{
 					OutFileName[ArrayIndexThisLevel] = "???";
-					OutFunction[ArrayIndexThisLevel] = EachCallStackLineTemp;
+					OutFunction[ArrayIndexThisLevel] = EachCallStackLine;
 					OutLineNumber[ArrayIndexThisLevel] = 0;
-					if (EachCallStackLineTemp.IndexOf(" (in") > 0 && EachCallStackLineTemp.LastIndexOf(")") != (EachCallStackLineTemp.Length - 1))
+					if (EachCallStackLine.IndexOf(" (in") > 0 && EachCallStackLine.LastIndexOf(")") != (EachCallStackLine.Length - 1))
 					{
-						int INKeywordIndex = EachCallStackLineTemp.IndexOf(" (in");
-						OutFunction[ArrayIndexThisLevel] = EachCallStackLineTemp.Substring(0, INKeywordIndex);
-						int lastSpaceIndex = EachCallStackLineTemp.LastIndexOf(" ");
-						OutLineNumber[ArrayIndexThisLevel] = Convert.ToInt32(EachCallStackLineTemp.Substring(lastSpaceIndex));
+						int INKeywordIndex = EachCallStackLine.IndexOf(" (in");
+						OutFunction[ArrayIndexThisLevel] = EachCallStackLine.Substring(0, INKeywordIndex);
+						int lastSpaceIndex = EachCallStackLine.LastIndexOf(" ");
+						OutLineNumber[ArrayIndexThisLevel] = Convert.ToInt32(EachCallStackLine.Substring(lastSpaceIndex));
 					}
 				}
 				ArrayIndexThisLevel++;
@@ -88,9 +85,8 @@ namespace IPhoneTools
 
 		public FIPhoneManagedSymbolParser()
 		{
-			string MacNameString = Environment.GetEnvironmentVariable("ue3.iPhone_SigningServerName");
-			MacName = MacNameString;
-			RPCSocket = (Socket)RPCUtility.CommandHelper.ConnectToUnrealRemoteTool(MacNameString);
+			MacName = Environment.GetEnvironmentVariable("ue3.iPhone_SigningServerName");
+			RPCSocket = RPCUtility.CommandHelper.ConnectToUnrealRemoteTool(MacName);
 		}
 
 		private void UnloadSymbolTable()
@@ -105,51 +101,47 @@ namespace IPhoneTools
 		 *
 		 * @return	True when the Mac holds <folder>/<name>.app.dSYM/Contents/Resources/DWARF/<name>
 		 */
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool LoadSymbols(string ExePath)
 		{
 			ExecutablePath = ExePath;
-			DecoratedGameNameString = System.IO.Path.GetFileNameWithoutExtension(ExePath);
+			DecoratedGameName = System.IO.Path.GetFileNameWithoutExtension(ExePath);
 			MacWorkingDirectory = ExePath.Substring(0, ExePath.LastIndexOf('/') + 1);
 
-			string DWARFPath = MacWorkingDirectory + DecoratedGameNameString + ".app.dSYM" + "/Contents/Resources/DWARF/" + DecoratedGameNameString;
-			var CallOutputHashtable = new Hashtable((IDictionary)RPCUtility.CommandHelper.RPCCommand(RPCSocket, "/", "test", "-f " + DWARFPath, null));
-			return (long)CallOutputHashtable[("ExitCode")] == 0;
+			string DWARFPath = MacWorkingDirectory + DecoratedGameName + ".app.dSYM" + "/Contents/Resources/DWARF/" + DecoratedGameName;
+			Hashtable CallOutputHashtable = RPCUtility.CommandHelper.RPCCommand(RPCSocket, "/", "test", "-f " + DWARFPath, null);
+			return (long)CallOutputHashtable["ExitCode"] == 0;
 		}
 
 		public void UnloadSymbols() { }
 		
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool ResolveAddressToSymboInfo(UInt64 Address, ref string OutFileName, ref string OutFunction, ref int OutLineNumber)
 		{
 			return false;
 		}
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool ResolveAddressBatchesToSymbolInfo(UInt64[] Address, ref string[] OutFileName, ref string[] OutFunction, ref int[] OutLineNumber)
 		{
 			string atosArguments = null;
 
 			for (int i = 0; i < Address.Length; ++i)
 			{
-				atosArguments += " 0x" + ((long)Address[i]).ToString("X16");
+				atosArguments += " 0x" + Address[i].ToString("X16");
 			}
 
-			string DecoratedGameName = DecoratedGameNameString;
 			string CommandToExecute = "-o " + MacWorkingDirectory + DecoratedGameName + ".app.dSYM" + "/Contents/Resources/DWARF/"
 					+ DecoratedGameName
 					+ " -arch armv7" + atosArguments;
 				
-			var CallOutputHashtable = new Hashtable((IDictionary)RPCUtility.CommandHelper.RPCCommand(RPCSocket, "/", "atos", CommandToExecute, null));
-			if ((long)CallOutputHashtable[("ExitCode")] == 0)
+			Hashtable CallOutputHashtable = RPCUtility.CommandHelper.RPCCommand(RPCSocket, "/", "atos", CommandToExecute, null);
+			if ((long)CallOutputHashtable["ExitCode"] == 0)
 			{
-				ParseCallStack((string)CallOutputHashtable[("CommandOutput")], ref OutFileName, ref OutFunction, ref OutLineNumber);
+				ParseCallStack((string)CallOutputHashtable["CommandOutput"], ref OutFileName, ref OutFunction, ref OutLineNumber);
 				return true;
 			}
 			return false;
 		}
 
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool isDisposing)
+		protected virtual void Dispose(bool isDisposing)
 		{
 			if (isDisposing)
 			{
